@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
@@ -9,6 +10,7 @@ namespace Brarovo.Integration
   /// <summary>
   /// One listener URL from a mapping element; a missing url attribute gives an empty string.
   /// </summary>
+  [Serializable]
   internal class BaseCommandProcessorSettingsElem
   {
     public string Url { get; private set; }
@@ -26,6 +28,7 @@ namespace Brarovo.Integration
     }
   }
 
+  [Serializable]
   public class BaseCommandProcessorSettings : BasePluginSettings, IEnumerable<BaseCommandProcessorSettingsElem>, IEnumerable
   {
     private readonly List<BaseCommandProcessorSettingsElem> items = new List<BaseCommandProcessorSettingsElem>();

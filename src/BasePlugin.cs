@@ -12,7 +12,7 @@ namespace Brarovo.Integration
   /// <summary>
   /// Plugins live in their own domain and are reached by remoting, hence MarshalByRefObject.
   /// </summary>
-  public abstract class BasePlugin : MarshalByRefObject, IPlugin
+  public abstract class BasePlugin : MarshalByRefObject, IPlugin, IIPCRegistrator, IPluginSetup
   {
     protected readonly LogWrapper logWrapper;
     private IPluginsManager pluginManager;
@@ -125,7 +125,8 @@ namespace Brarovo.Integration
     }
 
     /// <summary>
-    /// Sets up the per-plugin log file, publishes this object over IPC, then returns a proxy to it.
+    /// Sets up the per-plugin log file, publishes this object over IPC and checks that connection,
+    /// then returns the plugin itself, which reaches the host as a cross-domain proxy.
     /// </summary>
     public IPlugin Register(int pluginId)
     {
@@ -137,7 +138,7 @@ namespace Brarovo.Integration
       // Reading ID forces the proxy to connect now, so a connection failure shows up during
       // registration.
       int id = plgPrx.ID; //make connection with object on server side
-      return plgPrx;
+      return this;
     }
 
     protected abstract void RegisterSingletonObjectForUsingThroughIpc(int pluginId);

@@ -17,10 +17,10 @@ namespace Brarovo.Integration
     private const string CyclicOperationAttemptDelay = "attemptDelayInMs";
     private const string CyclicOperationAttemptCount = "attemptCount";
     /// <summary>
-    /// Used only when saving; Load uses culture-dependent TryParse, so the saved format must also
-    /// parse under the server culture.
+    /// Used only when saving; Load uses culture-dependent TryParse, so the saved format is ISO 8601,
+    /// which parses under any server culture.
     /// </summary>
-    private const string DateTimeFormat = "dd.MM.yyyy HH:mm:ss";
+    private const string DateTimeFormat = "yyyy-MM-ddTHH:mm:ss";
 
     [DisplayName("Начало операции")]
     [Description("Время стартовой операции")]

@@ -29,8 +29,8 @@ namespace Brarovo.Integration
         [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void ConfigureListener(List<string> urls)
         {
-            // InitListener must have run first, otherwise listener is null here.
-            StopListen();
+            // A new listener each time: one that StopListen aborted is disposed and cannot start again.
+            InitListener();
             listener.Prefixes.Clear();
             foreach (var url in urls)
             {

@@ -25,5 +25,7 @@ namespace Brarovo.Integration
             }
 
         }
+
+        protected IDictionary<string, string> HttpParams { get { return httpParams; } }
     }
 }

@@ -29,8 +29,7 @@ namespace Brarovo.Integration
     {
       try
       {
-        IPluginSetup pluginSetup = pluginProxy;
-        var settings = pluginSetup.Settings;
+        var settings = pluginProxy.Settings;
         return true;
       }
       catch (Exception)

@@ -253,7 +253,7 @@ namespace Brarovo.Integration
                     {
                         logWrapper.Log.Error("Exception on plugin stop: " + ex);
                     }
-                    wrapper.UnloadDomain();
+                    wrapper.CleanUp();
                 }
                 domains.Clear();
             }
