@@ -168,6 +168,9 @@ namespace Brarovo.Integration.Tests
 
         var echo = client.GetAsync("http://localhost:18085/test/echo?a=1&b=two").Result;
         Assert.Equal("a=1\nb=two\n", echo.Content.ReadAsStringAsync().Result);
+        var processor = Proxy<IPlugin>(21);
+        Assert.NotNull(processor.Settings);
+        processor.RestartPlugin();
         var sum = client.PostAsync("http://localhost:18085/test/Sum", new StringContent("<numbers><n>1</n><n>2.5</n></numbers>")).Result;
         Assert.Equal("3.5\n", sum.Content.ReadAsStringAsync().Result);
         Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://localhost:18085/test/Nope").Result.StatusCode);
