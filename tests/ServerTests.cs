@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -86,9 +85,14 @@ namespace Brarovo.Integration.Tests
       return string.Format("<operationSettings startTime='{0:s}' intervalInMin='{1}' {2}/>", DateTime.Now.AddMinutes(-minutesAgo), intervalInMin, attributes);
     }
 
+    private static string LogPath(string fileName)
+    {
+      return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", fileName);
+    }
+
     private static string ReadLog(string fileName, long from = 0)
     {
-      using (var stream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", fileName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+      using (var stream = new FileStream(LogPath(fileName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
       {
         stream.Seek(from, SeekOrigin.Begin);
         return new StreamReader(stream).ReadToEnd();
@@ -106,7 +110,7 @@ namespace Brarovo.Integration.Tests
     private static void StartServer(string rootAttributes, params string[] plugins)
     {
       WriteSettings(rootAttributes, plugins);
-      var serverLog = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", IntegrationServer.LOG_FILE_NAME));
+      var serverLog = new FileInfo(LogPath(IntegrationServer.LOG_FILE_NAME));
       serverLogMark = serverLog.Exists ? serverLog.Length : 0;
       server = new IntegrationServer();
       server.StartUp();
