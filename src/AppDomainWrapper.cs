@@ -27,11 +27,20 @@ namespace Brarovo.Integration
       Domain = dom;
 
       // The manager is registered before Register is called so the plugin can reach it back over
-      // IPC.
-      pluginChannel = RemotingHelper.RegisterSingletonObjectLight<PluginsManager>(null, null);
-      PluginProxy = obj.Register(PluginSettings.PluginID);
-      PluginProxy.ID = PluginSettings.PluginID;
-      PluginProxy.SetLogThreshold(settings.LogThreshold);
+      // IPC. A failure unloads the domain and unregisters the channel, as no wrapper is left to
+      // do it.
+      try
+      {
+        pluginChannel = RemotingHelper.RegisterSingletonObjectLight<PluginsManager>(null, null);
+        PluginProxy = obj.Register(PluginSettings.PluginID);
+        PluginProxy.ID = PluginSettings.PluginID;
+        PluginProxy.SetLogThreshold(settings.LogThreshold);
+      }
+      catch
+      {
+        CleanUp();
+        throw;
+      }
 
       logWrapper.Log.InfoFormat("{0} loaded into AppDomain={1}", PluginSettings.PluginAssemblyName, dom.Id);
       logWrapper.Log.InfoFormat("Instance of {0} created", PluginSettings.PluginTypeName);

@@ -24,11 +24,12 @@ namespace Brarovo.Integration
     }
 
     /// <summary>
-    /// Only stops listening; State is left unchanged by this override.
+    /// Stops listening, then sets State to Stopped.
     /// </summary>
     public override void Stop()
     {
       HttpListenerWrapper.StopListen();
+      base.Stop();
     }
 
     public abstract void Exec(BaseHttpCommand command);

@@ -27,7 +27,7 @@ namespace Brarovo.Integration
     /// <summary>
     /// Returns the schedule tick at or just below timePoint, or StartTime if it is still ahead.
     /// With StartTime 10:00 and a 15-minute interval, 10:37 gives 10:30. An interval of zero or
-    /// less never advances the loop.
+    /// less gives StartTime.
     /// </summary>
     public DateTime CalcNearLowBoundTime(DateTime timePoint)
     {
@@ -38,7 +38,7 @@ namespace Brarovo.Integration
       var intervalInMin = settings.IntervalInMin;
       while (true)
       {
-        if ((Math.Abs((int) timePoint.Subtract(nextTime).TotalMinutes) < intervalInMin) || (nextTime >= timePoint))
+        if (intervalInMin <= 0 || (Math.Abs((int) timePoint.Subtract(nextTime).TotalMinutes) < intervalInMin) || (nextTime >= timePoint))
           break;
         nextTime = nextTime.AddMinutes(intervalInMin);
       }

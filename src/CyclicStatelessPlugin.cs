@@ -77,21 +77,20 @@ namespace Brarovo.Integration
     {
       var attemptCount = DefaultOperationRetryCount;
       var delayOnAttempt = DefaultOperationRetryDelay;
-      var operationTimeout = DefaultOperationTimeout;
+      long operationTimeout = DefaultOperationTimeout;
       if (CyclicPluginSettings != null)
       {
         attemptCount = CyclicPluginSettings.OperationSettings.AttemptCount ?? DefaultOperationRetryCount;
         delayOnAttempt = CyclicPluginSettings.OperationSettings.AttemptDelayInMs ?? DefaultOperationRetryDelay;
         // The timeout equals one interval in milliseconds; MainLoopTimeout serves as 1000 ms per
         // second. A 5-minute interval gives 300000 ms, and retries stop after 290000 ms in total.
-        operationTimeout = CyclicPluginSettings.OperationSettings.IntervalInMin * 60 * MainLoopTimeout;
+        operationTimeout = (long) CyclicPluginSettings.OperationSettings.IntervalInMin * 60 * MainLoopTimeout;
       }
       var currentAttempt = 0;
       long operationTime = 0;
       var timer = new Stopwatch();
-      // At least one attempt is made even if the count is zero or negative, since currentAttempt
-      // starts at 0 and is below 1 only when count ≥ 1.
-      while (currentAttempt <= attemptCount - 1)
+      // At least one attempt is made even if the count is zero or negative.
+      while (currentAttempt < Math.Max(attemptCount, 1))
       {
         timer.Reset();
         timer.Start();
@@ -106,8 +105,9 @@ namespace Brarovo.Integration
         {
           throw;
         }
-        catch
+        catch (Exception ex)
         {
+          logWrapper.Log.Error("Exception on operation: " + ex);
           operationIsSuccessful = false;
         }
         timer.Stop();

@@ -77,10 +77,13 @@ namespace Brarovo.Integration
 
             try
             {
-                var context = listener.EndGetContext(result);
+                // The accept is ended on the listener that began it, which InitListener may have
+                // replaced since.
+                var requestListener = (HttpListener) result.AsyncState;
+                var context = requestListener.EndGetContext(result);
                 // The next accept is queued before handling, so a slow request does not block new
                 // ones.
-                listener.BeginGetContext(WebRequestCallback, listener);
+                requestListener.BeginGetContext(WebRequestCallback, requestListener);
 
                 HttpDispatcher.ProcessRequest(context); 
             }

@@ -19,9 +19,10 @@ namespace Brarovo.Integration
                 return;
             foreach (string key in queryString.AllKeys)
             {
-                // Add throws on a repeated key; a null key from a parameter without a name also
-                // throws.
-                httpParams.Add(key, queryString[key]);
+                // A parameter without a name has a null key, which the dictionary cannot hold: it is
+                // skipped.
+                if (key != null)
+                    httpParams.Add(key, queryString[key]);
             }
 
         }

@@ -175,6 +175,17 @@ namespace Brarovo.Integration
                 {
                     logWrapper.Log.Debug("Restart plugin");
 
+                    if (!PluginIsAlive(domainWrapper))
+                    {
+                        // A dead plugin's domain no longer answers, so a new domain takes its place.
+                        // The full collection drops the dead proxy, which remoting would otherwise
+                        // hand out again for the new plugin published under the same name.
+                        domainWrapper.CleanUp();
+                        domains.Remove(domainWrapper);
+                        GC.GetTotalMemory(true);
+                        domainWrapper = InitDomain(domainWrapper.PluginSettings);
+                        ((IPluginSetup)domainWrapper.PluginProxy).PluginManager = this;
+                    }
                     domainWrapper.PluginProxy.Stop();
                     settings.Load();
 
@@ -281,27 +292,31 @@ namespace Brarovo.Integration
         }
 
         /// <summary>
-        /// Called through IPluginsManager; the private overload takes the lock.
+        /// Called through IPluginsManager; takes the lock so the list does not change while it is
+        /// walked.
         /// </summary>
         public void RestartPlugin(int pluginId)
         {
-            try
+            lock (syncObj)
             {
-                foreach (var pluginWrapper in domains)
+                try
                 {
-                    if (!PluginIsAlive(pluginWrapper))
-                        continue;
-                    if (pluginWrapper.PluginProxy.ID == pluginId)
+                    foreach (var pluginWrapper in domains)
                     {
-                        RestartPlugin(pluginWrapper);
-                        // должен быть только один плагин с таким ID
-                        return;
+                        if (!PluginIsAlive(pluginWrapper))
+                            continue;
+                        if (pluginWrapper.PluginProxy.ID == pluginId)
+                        {
+                            RestartPlugin(pluginWrapper);
+                            // должен быть только один плагин с таким ID
+                            return;
+                        }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                logWrapper.Log.Error("Exception on plugins checking: " + ex);
+                catch (Exception ex)
+                {
+                    logWrapper.Log.Error("Exception on plugins checking: " + ex);
+                }
             }
         }
 

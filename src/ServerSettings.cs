@@ -64,22 +64,28 @@ namespace Brarovo.Integration
           if (pluginsNode == null)
             return;
           
+          int maxId = (from XmlNode item in pluginsNode select XmlHelper.GetAttrValue(item, "pluginID", -1)).DefaultIfEmpty().Max();
           foreach (XmlNode pluginNode in pluginsNode)
           {
             int pluginID = -1;
             XmlNode nodeID = pluginNode.Attributes != null ? pluginNode.Attributes["pluginID"] : null;
             if (nodeID != null)
             {
-              // A missing or unparsable pluginID stays -1, which a real target ID does not match.
               int.TryParse(nodeID.Value, out pluginID);
             }
+            // A pluginID of -1, or none, gets the ID that SetPluginIds gave it on Load.
+            if (pluginID == -1)
+              pluginID = ++maxId;
             if (targetPluginId == pluginID)
             {
               XmlNode settingsNode = pluginNode.SelectSingleNode("settings");
               XmlNode nodeToWrite = doc.ImportNode(newSettingsNode, true);
-              // Replaces the settings child of each matching plugin; the new node is imported
-              // first because it comes from another document.
-              pluginNode.ReplaceChild(nodeToWrite, settingsNode);
+              // Replaces the settings child of each matching plugin, or adds one where it has none;
+              // the new node is imported first because it comes from another document.
+              if (settingsNode == null)
+                pluginNode.AppendChild(nodeToWrite);
+              else
+                pluginNode.ReplaceChild(nodeToWrite, settingsNode);
             }
           }
           XmlHelper.Save(doc, fileName);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 using Brarovo.Framework.Common;
 using Brarovo.Integration.Examples;
@@ -27,6 +28,11 @@ namespace Brarovo.Integration.Tests
       Assert.Equal(At(10, 0), Schedule.CalcNearLowBoundTime(At(9, 0)));
       Assert.Equal(At(10, 45), Schedule.CalcNextTime(At(10, 37)));
       Assert.Equal(At(10, 30), Schedule.CalcNextTime(At(10, 30)));
+
+      var noInterval = new CyclicOperation(new CyclicOperationSettings { StartTime = At(10, 0) });
+      var tick = Task.Run(() => noInterval.CalcNearLowBoundTime(At(10, 37)));
+      Assert.True(tick.Wait(5000));
+      Assert.Equal(At(10, 0), tick.Result);
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -180,6 +181,9 @@ namespace Brarovo.Integration.Tests
         Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://localhost:18085/test/Nope").Result.StatusCode);
         Assert.Equal((HttpStatusCode)406, client.PostAsync("http://localhost:18085/test/Sum", new StringContent("not xml")).Result.StatusCode);
         Assert.Contains("RawUrl", client.GetAsync("http://localhost:18085/test/DumpRequest").Result.Content.ReadAsStringAsync().Result);
+
+        processor.Stop();
+        Assert.Equal(PluginState.Stopped, processor.State);
       });
     }
 
@@ -188,14 +192,19 @@ namespace Brarovo.Integration.Tests
     {
       InServerDomain(() =>
       {
-        StartServer("", Plugin(31, typeof(TestRunnablePlugin), Ops(90, 60)), Plugin(32, typeof(TestRunnablePlugin), Ops(90, 60)));
+        StartServer("", Plugin(31, typeof(TestRunnablePlugin), Ops(90, 60)), Plugin(32, typeof(TestRunnablePlugin), Ops(90, 60)),
+                    Plugin(-1, typeof(TestRunnablePlugin), Ops(90, 60)));
         var plugin = Proxy<TestRunnablePlugin>(31);
         var settings = (TestPluginSettings)plugin.Settings;
         settings.OperationSettings.IntervalInMin = 30;
+        var unnumbered = Proxy<TestRunnablePlugin>(33);
+        var unnumberedSettings = (TestPluginSettings)unnumbered.Settings;
+        unnumberedSettings.OperationSettings.IntervalInMin = 45;
 
         plugin.SavePluginSettings(settings.GetSettingsAsString());
+        unnumbered.SavePluginSettings(unnumberedSettings.GetSettingsAsString());
         var intervals = XDocument.Load(SettingsFile).Descendants("operationSettings").Select(o => (string)o.Attribute("intervalInMin"));
-        Assert.Equal(new[] { "30", "60" }, intervals);
+        Assert.Equal(new[] { "30", "60", "45" }, intervals);
 
         plugin.RestartPlugin();
         Assert.Equal(2, plugin.Starts);
@@ -225,10 +234,14 @@ namespace Brarovo.Integration.Tests
     {
       InServerDomain(() =>
       {
+        var pluginLog = new FileInfo(LogPath("braratro-testrunnableplugin-42.log"));
+        long pluginLogMark = pluginLog.Exists ? pluginLog.Length : 0;
         StartServer("", Plugin(42, typeof(TestRunnablePlugin), "", "", "fail='true'"));
 
-        WaitFor(() => ServerLog().Contains("Exception on restart plugin"), 15);
+        // The worker of the plugin that came back in a new domain fails again.
+        WaitFor(() => Regex.Matches(ReadLog(pluginLog.Name, pluginLogMark), "Start domain unloading").Count >= 2, 15);
         Assert.Contains("Found 1 unloaded plugins", ServerLog());
+        Assert.DoesNotContain("Exception on restart plugin", ServerLog());
         ShutDown();
         Assert.Contains("shut down finished", ServerLog());
       });
@@ -268,10 +281,11 @@ namespace Brarovo.Integration.Tests
     {
       InServerDomain(() =>
       {
-        StartServer("", Plugin(61, typeof(TestCyclicPlugin), Ops(90, 60, "attemptCount='3' attemptDelayInMs='300'"), "", "fail='true'"));
+        StartServer("", Plugin(61, typeof(TestCyclicPlugin), Ops(90, 60, "attemptCount='3' attemptDelayInMs='300'"), "", "fail='true'"),
+                    Plugin(62, typeof(TestCyclicPlugin), Ops(90, 60, "attemptCount='0'")));
         var plugin = Proxy<TestCyclicPlugin>(61);
 
-        WaitFor(() => plugin.Attempts.Length == 3, 5);
+        WaitFor(() => plugin.Attempts.Length == 3 && Proxy<TestCyclicPlugin>(62).Attempts.Length == 1, 5);
         Thread.Sleep(1500);
         var attempts = plugin.Attempts;
         Assert.Equal(3, attempts.Length);
