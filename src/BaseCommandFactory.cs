@@ -42,11 +42,11 @@ namespace Brarovo.Integration
     /// Returns null for an unknown name; the caller treats null as "not registered". The type must
     /// have a constructor taking HttpListenerContext or Activator throws.
     /// </summary>
-    public BaseHttpCommand CreateCommand(string methodName, HttpListenerContext listenerContext)
+    public BaseHttpCommand CreateCommand(string commandName, HttpListenerContext listenerContext)
     {
-      methodName = methodName.ToUpper();
-      if (registeredCommands.ContainsKey(methodName))
-        return (BaseHttpCommand) Activator.CreateInstance(registeredCommands[methodName], listenerContext);
+      commandName = commandName.ToUpper();
+      if (registeredCommands.ContainsKey(commandName))
+        return (BaseHttpCommand) Activator.CreateInstance(registeredCommands[commandName], listenerContext);
       return null;
     }
 

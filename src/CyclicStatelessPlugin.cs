@@ -69,8 +69,8 @@ namespace Brarovo.Integration
     {
       if (CyclicPluginSettings == null || CyclicPluginSettings.OperationSettings == null)
         return false;
-      var cyclSettings = new CyclicOperation(CyclicPluginSettings.OperationSettings);
-      return cyclSettings.NeedProcess(opTime, lastExecution);
+      var cyclicOperation = new CyclicOperation(CyclicPluginSettings.OperationSettings);
+      return cyclicOperation.NeedProcess(opTime, lastExecution);
     }
 
     private void DoOperation()

@@ -10,7 +10,7 @@ namespace Brarovo.Integration
   [Serializable]
   public abstract class CyclicStatelessPluginSettings : BasePluginSettings
   {
-    private const string PublisherOperationSettings = "operationSettings";
+    private const string OperationSettingsNodeName = "operationSettings";
 
     [DisplayName("Операция")]
     [Description("Параметры операции проверки состояния")]
@@ -21,7 +21,7 @@ namespace Brarovo.Integration
     {
       // Without an operationSettings child, OperationSettings stays null and the plugin never runs
       // its operation.
-      XmlNode operationSettingsNode = settingsNode.SelectSingleNode(PublisherOperationSettings);
+      XmlNode operationSettingsNode = settingsNode.SelectSingleNode(OperationSettingsNodeName);
       if (operationSettingsNode != null)
       {
         OperationSettings = new CyclicOperationSettings();
@@ -38,7 +38,7 @@ namespace Brarovo.Integration
       base.Save(settingsNode);
       if (OperationSettings != null)
       {
-        XmlNode operationSettingsNode = XmlHelper.SetNode(settingsNode, PublisherOperationSettings);
+        XmlNode operationSettingsNode = XmlHelper.SetNode(settingsNode, OperationSettingsNodeName);
         OperationSettings.Save(operationSettingsNode);
       }
     }

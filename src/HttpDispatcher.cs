@@ -30,7 +30,7 @@ namespace Brarovo.Integration
     /// Takes the last path segment, without query or trailing slash: "/api/Ping/?x=1" gives "Ping".
     /// An empty URL throws, which ProcessRequest answers with 406.
     /// </summary>
-    private static string GetHTTPMethodName(string rawUrl)
+    private static string GetCommandName(string rawUrl)
     {
       var url = rawUrl;
       int indPar = url.LastIndexOf('?');
@@ -57,31 +57,31 @@ namespace Brarovo.Integration
 
     internal static void ProcessRequest(HttpListenerContext context)
     {
-      string methodName = string.Empty;
+      string commandName = string.Empty;
       BaseHttpCommand command;
       try
       {
-        methodName = GetHTTPMethodName(context.Request.RawUrl);
-        command = commandFactory.CreateCommand(methodName, context);
+        commandName = GetCommandName(context.Request.RawUrl);
+        command = commandFactory.CreateCommand(commandName, context);
       }
       catch (Exception ex)
       {
         // A creation failure, including a constructor error, answers 406 with the exception
         // message.
-        FireHttpError(context, 406, string.Format("Error on command '{0}' creation: {1}", methodName, ex.Message));
+        FireHttpError(context, 406, string.Format("Error on command '{0}' creation: {1}", commandName, ex.Message));
         return;
       }
       if (command != null)
         commandProcessor.Exec(command);
       else
-        switch (methodName.ToUpper())
+        switch (commandName.ToUpper())
         {
           case "DUMPREQUEST":
             DumpRequest(context);
             break;
           default:
             FireHttpError(context, 404,
-                    string.Format("Command '{0}' not register in factory '{1}'", methodName,
+                    string.Format("Command '{0}' not register in factory '{1}'", commandName,
                                   commandFactory.GetType()));
             break;
         }

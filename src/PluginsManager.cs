@@ -134,22 +134,22 @@ namespace Brarovo.Integration
                 return;
             try
             {                               
-                var nonExplorablePlugins = new List<AppDomainWrapper>();
+                var deadPlugins = new List<AppDomainWrapper>();
                 foreach (var pluginWrapper in domains)
                 {
                     // Dead plugins are collected first and restarted afterwards, so the list is
                     // not walked while restarts run.
                     if (!PluginIsAlive(pluginWrapper))
-                         nonExplorablePlugins.Add(pluginWrapper);
+                         deadPlugins.Add(pluginWrapper);
                 }
 
-                if (nonExplorablePlugins.Count == 0)
+                if (deadPlugins.Count == 0)
                     // Плагинов для рестарта не обнаружено
                     return;
 
-                logWrapper.Log.ErrorFormat("Found {0} unloaded plugins", nonExplorablePlugins.Count);
+                logWrapper.Log.ErrorFormat("Found {0} unloaded plugins", deadPlugins.Count);
                 
-                foreach (var pluginWrapper in nonExplorablePlugins)
+                foreach (var pluginWrapper in deadPlugins)
                 {
                     RestartPlugin(pluginWrapper);
                 }
