@@ -99,7 +99,6 @@ namespace Brarovo.Integration
       ReflectionHelper.DumpObjectToHtml(context.Request, html);
       html.Append("</body></html>");
       // wrap html response
-      context.Request.ContentEncoding.GetBytes(html.ToString());
       // The reply uses the request's content encoding.
       var bytes = context.Request.ContentEncoding.GetBytes(html.ToString());
         // Set Response for requesting client

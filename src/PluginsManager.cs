@@ -89,7 +89,7 @@ namespace Brarovo.Integration
                             // request its own restart.
                             if (domainWrapper.PluginProxy is IPluginSetup)
                             {
-                                ((domainWrapper.PluginProxy) as IPluginSetup).PluginManager = this;
+                                ((IPluginSetup)domainWrapper.PluginProxy).PluginManager = this;
                             }
                         }
                         catch (Exception ex)
@@ -191,8 +191,8 @@ namespace Brarovo.Integration
 
                     foreach (var pluginSetting in settings)
                     {
-                        // Every entry with a matching ID is applied; entries without an ID share
-                        // -1.
+                        // Every entry with a matching ID is applied; entries without an ID got theirs
+                        // in Load.
                         if (pluginSetting.PluginID == domainWrapper.PluginProxy.ID)
                         {
                             ((IPluginSetup)domainWrapper.PluginProxy).LoadSettings(pluginSetting.PluginSettings);

@@ -45,7 +45,7 @@ namespace Brarovo.Integration
     private void SetPluginIds()
     {
       int maxId = (from item in this select item.PluginID).Distinct().Max();
-      foreach (PluginSettingsElem setting in this.Where(item => item.PluginID == -1))
+      foreach (PluginSettingsElem setting in this.Where(item => item.PluginID == PluginSettingsElem.DefaultPluginId))
         setting.PluginID = ++maxId;
     }
 
@@ -64,17 +64,17 @@ namespace Brarovo.Integration
           if (pluginsNode == null)
             return;
           
-          int maxId = (from XmlNode item in pluginsNode select XmlHelper.GetAttrValue(item, "pluginID", -1)).DefaultIfEmpty().Max();
+          int maxId = (from XmlNode item in pluginsNode select XmlHelper.GetAttrValue(item, "pluginID", PluginSettingsElem.DefaultPluginId)).DefaultIfEmpty().Max();
           foreach (XmlNode pluginNode in pluginsNode)
           {
-            int pluginID = -1;
+            int pluginID = PluginSettingsElem.DefaultPluginId;
             XmlNode nodeID = pluginNode.Attributes != null ? pluginNode.Attributes["pluginID"] : null;
             if (nodeID != null)
             {
               int.TryParse(nodeID.Value, out pluginID);
             }
             // A pluginID of -1, or none, gets the ID that SetPluginIds gave it on Load.
-            if (pluginID == -1)
+            if (pluginID == PluginSettingsElem.DefaultPluginId)
               pluginID = ++maxId;
             if (targetPluginId == pluginID)
             {
