@@ -54,6 +54,13 @@ namespace Brarovo.Integration
                 {
                     ((IPluginSetup)wrapper.PluginProxy).LoadSettings(pluginSettings.PluginSettings);    
                 }
+
+                // Handing over this manager lets a plugin save its settings and
+                // request its own restart.
+                if (wrapper.PluginProxy is IPluginSetup)
+                {
+                    ((IPluginSetup)wrapper.PluginProxy).PluginManager = this;
+                }
                 
                 return wrapper;
             }
@@ -83,14 +90,7 @@ namespace Brarovo.Integration
                         try
                         {
                             logWrapper.Log.DebugFormat("Try to create AppDomainWrapper");
-                            var domainWrapper = InitDomain(settings[i]);
-
-                            // Handing over this manager lets a plugin save its settings and
-                            // request its own restart.
-                            if (domainWrapper.PluginProxy is IPluginSetup)
-                            {
-                                ((IPluginSetup)domainWrapper.PluginProxy).PluginManager = this;
-                            }
+                            InitDomain(settings[i]);
                         }
                         catch (Exception ex)
                         {
@@ -184,7 +184,6 @@ namespace Brarovo.Integration
                         domains.Remove(domainWrapper);
                         GC.GetTotalMemory(true);
                         domainWrapper = InitDomain(domainWrapper.PluginSettings);
-                        ((IPluginSetup)domainWrapper.PluginProxy).PluginManager = this;
                     }
                     domainWrapper.PluginProxy.Stop();
                     settings.Load();
